@@ -8,10 +8,6 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Windows.Forms;
 
-static class BuildInfo {
-  public const string Version = "1.2";
-}
-
 class SetupForm : BaseForm {
   readonly Panel page1 = new Panel();
   readonly Panel page2 = new Panel();
@@ -236,4 +232,132 @@ class UpdateForm : BaseForm {
       }) { IsBackground = true }.Start();
     };
   }
+}
+
+class BaseForm : Form {
+  public BaseForm(int w, int h) {
+    ClientSize = new Size(w, h); BackColor = Color.White;
+    FormBorderStyle = FormBorderStyle.FixedSingle; MaximizeBox = false;
+    StartPosition = FormStartPosition.CenterScreen;
+    Font = new Font("Segoe UI", 9f);
+  }
+
+  protected Label L(string text, float size, Color color, bool bold, int x, int y, int w, int h) {
+    Label l = new Label {
+      Text = text, Font = new Font(bold ? "Segoe UI Semibold" : "Segoe UI", size), ForeColor = color,
+      Location = new Point(x, y), Size = new Size(w, h)
+    };
+    Controls.Add(l);
+    return l;
+  }
+}
+
+class Btn : Button {
+  public Btn(string text, bool primary) {
+    Text = text; Size = new Size(124, 36); FlatStyle = FlatStyle.Flat;
+    Font = new Font("Segoe UI Semibold", 10f);
+    if (primary) { BackColor = Setup.Orange; ForeColor = Color.White; FlatAppearance.BorderSize = 0; }
+  }
+}
+
+static class Setup {
+  public static readonly Color Ink = Color.FromArgb(28, 30, 38);
+  public static readonly Color Dim = Color.FromArgb(108, 112, 124);
+  public static readonly Color Orange = Color.FromArgb(240, 116, 32);
+  // Per user, so no administrator is needed.
+  public static readonly string InstallDir = Path.Combine(
+    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "VisioApp");
+  public static readonly string DesktopLnk = Path.Combine(
+    Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "VisioApp.lnk");
+  internal static readonly string VersionFile = Path.Combine(InstallDir, "version.txt");
+
+  [STAThread]
+  static void Main(string[] args) {
+    Application.EnableVisualStyles();
+    Application.SetCompatibleTextRenderingDefault(false);
+    // The running app hands over with "/update PID" and exits; a missing or bad PID waits for nothing.
+    int pid = 0;
+    if (args.Length > 0 && args[0].Equals("/update", StringComparison.OrdinalIgnoreCase)) {
+      if (args.Length > 1) int.TryParse(args[1], out pid);
+      Application.Run(new UpdateForm(pid));
+    } else Application.Run(new SetupForm());
+  }
+
+  public static string InstalledVersion() {
+    return File.Exists(VersionFile) ? File.ReadAllText(VersionFile).Trim() : null;
+  }
+
+  // The logo art is not part of the sources: a plain placeholder shape in the brand colour.
+  public static Bitmap Logo(int px) {
+    Bitmap b = new Bitmap(px, px);
+    using (Graphics g = Graphics.FromImage(b))
+    using (Brush br = new SolidBrush(Orange)) {
+      g.SmoothingMode = SmoothingMode.AntiAlias;
+      g.FillEllipse(br, 0, 0, px - 1, px - 1);
+    }
+    return b;
+  }
+
+  // The WebView2 Runtime's documented check: a version in "pv" under its EdgeUpdate client key,
+  // machine-wide (32- or 64-bit view) or per user.
+  public static bool HasWebView2() {
+    const string key = @"Microsoft\EdgeUpdate\Clients\{F3017226-FE2A-4295-8BDF-00C3A9A7E4C5}";
+    foreach (string k in new string[] { @"HKEY_LOCAL_MACHINE\SOFTWARE\WOW6432Node\" + key,
+                                        @"HKEY_LOCAL_MACHINE\SOFTWARE\" + key, @"HKEY_CURRENT_USER\Software\" + key }) {
+      string pv = Microsoft.Win32.Registry.GetValue(k, "pv", null) as string;
+      if (!string.IsNullOrEmpty(pv) && pv != "0.0.0.0") return true;
+    }
+    return false;
+  }
+
+  public static void OpenUrl(string url) { Process.Start(url); }
+
+  public static List<Process> RunningFrom(string dir) {
+    string d = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+    List<Process> found = new List<Process>();
+    foreach (Process p in Process.GetProcesses()) {
+      // Other users' and system processes refuse to show their module; none of them can be ours.
+      try { if (p.MainModule.FileName.StartsWith(d, StringComparison.OrdinalIgnoreCase)) found.Add(p); } catch { }
+    }
+    return found;
+  }
+}
+
+static class Installer {
+  static string Exe { get { return Path.Combine(Setup.InstallDir, "VisioApp.exe"); } }
+
+  public static void Install(bool desktop, Action<int, string> progress) {
+    progress(0, "Closing VisioApp\u2026");
+    // The "Close it and continue?" prompt promised this; files in use could not be replaced.
+    foreach (Process p in Setup.RunningFrom(Setup.InstallDir)) { p.Kill(); p.WaitForExit(10000); }
+
+    // The payload is the app folder that the build puts beside Setup.exe.
+    string src = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "app");
+    string[] files = Directory.GetFiles(src, "*", SearchOption.AllDirectories);
+    for (int i = 0; i < files.Length; i++) {
+      string to = Path.Combine(Setup.InstallDir, files[i].Substring(src.Length + 1));
+      progress(5 + 80 * i / files.Length, "Copying " + Path.GetFileName(to) + "\u2026");
+      Directory.CreateDirectory(Path.GetDirectoryName(to));
+      File.Copy(files[i], to, true);
+    }
+    File.WriteAllText(Setup.VersionFile, BuildInfo.Version);
+
+    progress(90, "Creating shortcuts\u2026");
+    // Built by hand: Mono has no Programs or SendTo special folder.
+    string win = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Windows");
+    Shortcut(Path.Combine(win, "Start Menu", "Programs", "VisioApp.lnk"));
+    Shortcut(Path.Combine(win, "SendTo", "VisioApp.lnk"));
+    if (desktop) Shortcut(Setup.DesktopLnk);
+    else if (File.Exists(Setup.DesktopLnk)) File.Delete(Setup.DesktopLnk);
+    progress(100, "Done.");
+  }
+
+  // Windows Script Host's shell object makes .lnk files; it is COM, so it is used late-bound.
+  static void Shortcut(string lnk) {
+    dynamic l = ((dynamic)Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell")).CreateShortcut(lnk);
+    l.TargetPath = Exe; l.WorkingDirectory = Setup.InstallDir;
+    l.Save();
+  }
+
+  public static void Start() { Process.Start(Exe); }
 }
