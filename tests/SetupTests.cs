@@ -66,8 +66,13 @@ public class SetupTests
         File.Delete(Setup.VersionFile);
         Process old = Process.Start("sleep", "2");
 
-        Application.Run(new UpdateForm(old.Id));
+        UpdateForm form = new UpdateForm(old.Id);
+        bool closedEarly = false;
+        // Alt+F4 while it waits: the window stays until the update is done.
+        form.Shown += delegate { form.Close(); closedEarly = form.IsDisposed || !form.Visible; };
+        Application.Run(form);
 
+        Assert.False(closedEarly);
         Assert.True(old.HasExited);
         Assert.Equal(BuildInfo.Version, Setup.InstalledVersion());
         Assert.NotNull(LauncherTests.ReadWhenWritten(received, 0));

@@ -189,8 +189,10 @@ class SetupForm : BaseForm {
 }
 
 class UpdateForm : BaseForm {
+  bool busy = true;
+
   public UpdateForm(int pid) : base(440, 150) {
-    // Removing the control box means the user cannot close this window partway through. It only
+    // Removing the control box hides the close button; Alt+F4 is refused in OnFormClosing. It only
     // closes itself once the work is done.
     Text = "Updating VisioApp"; ControlBox = false;
     PictureBox pb = new PictureBox();
@@ -220,6 +222,7 @@ class UpdateForm : BaseForm {
         } catch (Exception ex) { err = ex; }
 
         BeginInvoke(new MethodInvoker(delegate {
+          busy = false;
           // The tool is started again even after a failed update, so the user is never left
           // without it running.
           if (err != null)
@@ -231,6 +234,11 @@ class UpdateForm : BaseForm {
         }));
       }) { IsBackground = true }.Start();
     };
+  }
+
+  protected override void OnFormClosing(FormClosingEventArgs e) {
+    if (busy) { e.Cancel = true; return; }
+    base.OnFormClosing(e);
   }
 }
 
