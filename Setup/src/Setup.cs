@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -152,7 +151,7 @@ class SetupForm : BaseForm {
           BeginInvoke(new MethodInvoker(delegate {
             // The progress bar throws if Value goes past Maximum, which defaults to 100. Any
             // higher figure from the callback is clamped, so 120 shows as 100.
-            bar.Value = Math.Min(100, p);
+            bar.Value = Math.Min(bar.Maximum, p);
             status.Text = s;
           }));
         });
@@ -217,7 +216,7 @@ class UpdateForm : BaseForm {
           // anyway.
           try { if (pid > 0) Process.GetProcessById(pid).WaitForExit(20000); } catch { }
           Installer.Install(desktop, delegate (int p, string s) {
-            BeginInvoke(new MethodInvoker(delegate { bar.Value = Math.Min(100, p); status.Text = s; }));
+            BeginInvoke(new MethodInvoker(delegate { bar.Value = Math.Min(bar.Maximum, p); status.Text = s; }));
           });
         } catch (Exception ex) { err = ex; }
 
