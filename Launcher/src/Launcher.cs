@@ -13,10 +13,9 @@ internal static class Launcher
     [STAThread]
     private static int Main(string[] args)
     {
-        string baseDir = AppDomain.CurrentDomain.BaseDirectory;
         // BaseDirectory ends with a backslash, so it is trimmed to keep the paths built from it
         // uniform.
-        string root = baseDir.TrimEnd('\\');
+        string root = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
         string pythonw = Path.Combine(root, @"python\pythonw.exe");
         string script = Path.Combine(root, "brabetec_win.py");
 
